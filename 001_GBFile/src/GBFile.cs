@@ -495,7 +495,7 @@ namespace GBFile
                     SIZE += 16 - (SIZE % 16);
                 }
 
-                FileSizeList.Add(f.Length);
+                FileSizeList.Add(SIZE);
             }
 
 
@@ -612,7 +612,7 @@ namespace GBFile
                     {
                         byte[] rom = new byte[(long)FileSizeList[i]];
 
-                        rom = File.ReadAllBytes((string)FileList[i]);
+                        File.ReadAllBytes((string)FileList[i]).CopyTo(rom, 0);
 
                         for (int j = 0; j < (long)FileSizeList[i]; j++)
                         {
@@ -770,7 +770,7 @@ namespace GBFile
 
                 byte[] rom = new byte[(long)FileSizeList[scanstate]];
 
-                rom = File.ReadAllBytes((string)FileList[scanstate]);
+                File.ReadAllBytes((string)FileList[scanstate]).CopyTo(rom, 0);
 
                 // z and FileStW record where the file starts. WADR and FileEndW are updated on
                 // every byte, so after the loop they give the bank and address of the file's last

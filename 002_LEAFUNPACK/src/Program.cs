@@ -86,9 +86,9 @@ namespace LEAFUNPACK {
 		
 		private static void extract_all(byte[] bin, string dstpath) {
 			int i, j, c;
-			string basefull = Path.GetFullPath(dstpath + "\\");
+			string basefull = Path.GetFullPath(dstpath + Path.DirectorySeparatorChar);
 			for (i = 0; i < file_num; i++) {
-				string outpath = dstpath + "\\" + name[i];
+				string outpath = dstpath + Path.DirectorySeparatorChar + name[i];
 				string outfull = Path.GetFullPath(outpath);
 				if (!outfull.StartsWith(basefull, StringComparison.OrdinalIgnoreCase) || (outfull.Length == basefull.Length)) {
 					Console.WriteLine("skipping {0}: outside destination folder.", name[i]);

@@ -114,7 +114,7 @@ namespace SYNENOR
 
         private static void ListLFGStatus(string dir)    //指定フォルダ状態確認
         {
-            string[] fileList = Directory.GetFiles(dir, "*.lfg", SearchOption.AllDirectories);
+            string[] fileList = Directory.GetFiles(dir, "*.LFG", SearchOption.AllDirectories);
             for (int i = 0; i < fileList.Length; i++)
             {
                 LFG = System.IO.File.ReadAllBytes(fileList[i]);
@@ -716,8 +716,8 @@ namespace SYNENOR
                 for (int l = 0; l < LFGwidth; l++)
                 {
                     tmp = LFGbody[j * LFGwidth + l];
-                    LFGbody[j * LFGwidth + l] = LFGbody[((LFGwidth) * (LFGheight) - (LFGwidth)) - (j * LFGwidth)];
-                    LFGbody[((LFGwidth) * (LFGheight) - (LFGwidth)) - (j * LFGwidth)] = tmp;
+                    LFGbody[j * LFGwidth + l] = LFGbody[((LFGwidth) * (LFGheight) - (LFGwidth)) - (j * LFGwidth) + l];
+                    LFGbody[((LFGwidth) * (LFGheight) - (LFGwidth)) - (j * LFGwidth) + l] = tmp;
                 }
             }
 
