@@ -392,15 +392,15 @@ namespace GBFile
             }
 
             // MODE values are 0=-h0, 1=-h1, 2=-m0 and 3=-m1. -l only affects the header modes,
-            // moving the header to the bank end as 4 or 5; -m0 and -m1 ignore it.
-            if ((logopt != "") && MODE < 2)
+            // moving the header to the bank end as 4 or 5; -m0, -m1 and no pack mode ignore it.
+            if ((logopt != "") && MODE >= 0 && MODE < 2)
             {
                 //-lオプションはMODE+4の値指定になる
                 MODE += 4;
             }
 
 
-            if (MODE == -1) { return; }
+            if ((MODE == -1) || (DirNames.Count == 0)) { return; }
 
             // These arrays need the final file count, so they are created after Filer has scanned
             // every directory.
@@ -909,8 +909,12 @@ namespace GBFile
                 }
 
                 //ここでWriteする
-                outgb.WriteByte((byte)(Bank & 0xFF));
-                outgb.WriteByte((byte)((Bank >> 8) & 0xFF));
+                // A last file that ends at the trailer already had it written in the loop.
+                if (Adr != 0x8000)
+                {
+                    outgb.WriteByte((byte)(Bank & 0xFF));
+                    outgb.WriteByte((byte)((Bank >> 8) & 0xFF));
+                }
             }
 
             outgb.Close();

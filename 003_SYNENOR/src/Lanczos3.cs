@@ -216,26 +216,27 @@ namespace SYNENOR
         {
 
             // Scale maps the first and last pixels onto each other. For 10 to 19 pixels,
-            // (19-1)/(10-1) = 2. A source of size 1 falls back to a plain ratio so it does not
-            // divide by zero.
-            xscale = (double)(srcWidth != 1 ? (dstWidth - 1) / (srcWidth - 1.0) : dstWidth / (double)srcWidth);
+            // (19-1)/(10-1) = 2. A source or target of size 1 falls back to a plain ratio so the
+            // scale is neither a division by zero nor zero.
+            xscale = (double)(srcWidth != 1 && dstWidth != 1 ? (dstWidth - 1) / (srcWidth - 1.0) : dstWidth / (double)srcWidth);
 
-            yscale = (double)(srcHeight != 1 ? (dstHeight - 1) / (srcHeight - 1.0) : dstHeight / (double)srcHeight);
+            yscale = (double)(srcHeight != 1 && dstHeight != 1 ? (dstHeight - 1) / (srcHeight - 1.0) : dstHeight / (double)srcHeight);
 
 
             fwidth = 3;
 
             if (isX)
             {
-                // The half-width of the kernel in source pixels grows as 3/scale when shrinking.
-                width = fwidth / (xscale);
-                fscale = 1.0 / (xscale);
+                // The half-width of the kernel in source pixels grows as 3/scale when shrinking
+                // and stays 3 when enlarging.
+                width = fwidth / System.Math.Min(xscale, 1.0);
+                fscale = 1.0 / System.Math.Min(xscale, 1.0);
 
             }
             else
             {
-                width = fwidth / (yscale);
-                fscale = 1.0 / (yscale);
+                width = fwidth / System.Math.Min(yscale, 1.0);
+                fscale = 1.0 / System.Math.Min(yscale, 1.0);
 
             }
 
@@ -330,6 +331,7 @@ namespace SYNENOR
                     decimate(ref ret, j, i, false, bmptmp.Width, bmptmp.Height);
                 }
             }
+            bmptmp.Dispose();
 
             return ret;
 

@@ -605,6 +605,7 @@ namespace SYNENOR
             System.Drawing.Graphics gp = System.Drawing.Graphics.FromImage(bmp2);
             gp.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
             gp.DrawImage(bmp, 0, 0, dw, dh);
+            gp.Dispose();
             return bmp2;
         }
 
