@@ -453,7 +453,7 @@ namespace GBFile
                     return false;
                 }
 
-                DoIt(s);
+                ScanDirectory(s);
             }
 
             foreach (long size in FileSizeList)
@@ -479,7 +479,7 @@ namespace GBFile
         /// Depth-first: the files of a directory come before those of its subdirectories, in the
         /// order the file system returns them.
         /// </summary>
-        private static void DoIt(string dir)
+        private static void ScanDirectory(string dir)
         {
             string[] files = Directory.GetFiles(dir);
             FileInfo f;
@@ -503,7 +503,7 @@ namespace GBFile
             string[] dirs = Directory.GetDirectories(dir);
             foreach (string fd in dirs)
             {
-                DoIt(fd);
+                ScanDirectory(fd);
             }
         }
 
@@ -790,7 +790,7 @@ namespace GBFile
                     // number, filling it to 0x7FFF.
                     if ((Adr == (32752)) && (mode == 5) && A16)
                     {
-                        for (int ivdfbv = 0; ivdfbv < 14; ivdfbv++)
+                        for (int k = 0; k < 14; k++)
                         {
                             outgb.WriteByte((byte)(0x00));
                         }
@@ -831,7 +831,7 @@ namespace GBFile
                         outgb.WriteByte((byte)(Bank & 0xFF));
                         outgb.WriteByte((byte)((Bank >> 8) & 0xFF));
 
-                        for (int ivdfbv = 0; ivdfbv < 14; ivdfbv++)
+                        for (int k = 0; k < 14; k++)
                         {
                             outgb.WriteByte((byte)(0x00));
                         }
@@ -980,7 +980,7 @@ namespace GBFile
             int i, j;
             int FileNum = FileList.Count;
 
-            byte hb, lb, la, ha;
+            byte lb, hb, la, ha;
             string filename, exten, zeroname, zeroext;
 
             int strsize;
@@ -1064,10 +1064,8 @@ namespace GBFile
                     zeroext += " ";
                 }
 
-                // hb holds the low byte of the bank and lb the high byte, matching the entry order
-                // written below.
-                hb = (byte)(gFatBank[i] & 0x00FF);
-                lb = (byte)((gFatBank[i] >> 8) & 0x00FF);
+                lb = (byte)(gFatBank[i] & 0x00FF);
+                hb = (byte)((gFatBank[i] >> 8) & 0x00FF);
                 la = (byte)((gFatAdr[i]) & 0x00FF);
                 ha = (byte)((gFatAdr[i] >> 8) & 0x00FF);
 
@@ -1080,8 +1078,8 @@ namespace GBFile
                 Array.Copy(bname, 0, outfatbin, i * 16, bname.Length);
                 Array.Copy(bext, 0, outfatbin, i * 16 + 8, bext.Length);
 
-                outfatbin[i * 16 + 11] = hb;
-                outfatbin[i * 16 + 12] = lb;
+                outfatbin[i * 16 + 11] = lb;
+                outfatbin[i * 16 + 12] = hb;
                 outfatbin[i * 16 + 13] = la;
                 outfatbin[i * 16 + 14] = ha;
                 outfatbin[i * 16 + 15] = 0x00;
@@ -1099,7 +1097,7 @@ namespace GBFile
                     o = o + (char)0x22 + exten + (char)0x22 + zeroext;
                 }
 
-                o = o + "$" + hb.ToString("X2") + ",$" + lb.ToString("X2") + ",";
+                o = o + "$" + lb.ToString("X2") + ",$" + hb.ToString("X2") + ",";
                 o = o + "$" + la.ToString("X2") + ",$" + ha.ToString("X2") + ",0\r\n";
 
             }
