@@ -39,10 +39,7 @@ namespace GBFile
                 double now = 0.0;
 
                 //ソースファイルリード
-                byte[] srcdata = new byte[(long)Program.FileSizeList[N]];
-                // The buffer is replaced by the full file contents, so its preallocated size has
-                // no effect.
-                srcdata = File.ReadAllBytes((string)Program.FileList[N]);
+                byte[] srcdata = File.ReadAllBytes((string)Program.FileList[N]);
 
                 //出力ファイルオープン
                 pcmwriter = new FileStream(Path.GetFileNameWithoutExtension((string)Program.FileList[N]) + ".pcm", FileMode.Create, FileAccess.Write);
@@ -308,7 +305,7 @@ namespace GBFile
 
                     if (m.Success)
                     {
-                        Bank = int.Parse(m.Groups[1].Value.ToString());
+                        Bank = int.Parse(m.Groups[1].Value);
                     }
                     else
                     {
@@ -641,8 +638,8 @@ namespace GBFile
                         gFatAdr[gfatc] = (int)Adr;
 
                         // Four bytes per entry: bank low and high, then address low and high.
-                        gfat[gfatc * 4 + 0] = (byte)(((int)Bank) & 0xFF);
-                        gfat[gfatc * 4 + 1] = (byte)((((int)Bank) >> 8) & 0xFF);
+                        gfat[gfatc * 4 + 0] = (byte)(Bank & 0xFF);
+                        gfat[gfatc * 4 + 1] = (byte)((Bank >> 8) & 0xFF);
                         gfat[gfatc * 4 + 2] = (byte)((Adr) & 0xFF);
                         gfat[gfatc * 4 + 3] = (byte)(((Adr) >> 8) & 0xFF);
 
@@ -858,8 +855,8 @@ namespace GBFile
                 gFatBank[gfatc] = FileStW;
                 gFatAdr[gfatc] = (int)z;
 
-                gfat[gfatc * 4 + 0] = (byte)(((int)FileStW) & 0xFF);
-                gfat[gfatc * 4 + 1] = (byte)((((int)FileStW) >> 8) & 0xFF);
+                gfat[gfatc * 4 + 0] = (byte)(FileStW & 0xFF);
+                gfat[gfatc * 4 + 1] = (byte)((FileStW >> 8) & 0xFF);
                 gfat[gfatc * 4 + 2] = (byte)((z) & 0xFF);
                 gfat[gfatc * 4 + 3] = (byte)(((z) >> 8) & 0xFF);
 
