@@ -27,7 +27,7 @@ namespace LEAFUNPACK {
 				return;
 			}
 
-			string pakpath = (string)args[1];
+			string pakpath = args[1];
 			if (!File.Exists(pakpath)) {
 				Console.WriteLine("pak file not found.");
 				return;
@@ -111,13 +111,13 @@ namespace LEAFUNPACK {
 		}
 
 		private static void guess_key(byte[] bin) {
-			int[] a = new int[KEY_LEN * 6 + 6];
+			int[] a = new int[24 * 3];
 			int i;
 			int p = bin.Length - 24 * file_num;
-			for (i = 0; i < KEY_LEN * 6 + 6; i++) {
+			for (i = 0; i < 24 * 3; i++) {
 				a[i] = bin[p++];
 			}
-			key[0] = a[KEY_LEN];
+			key[0] = a[11];
 			key[1] = (a[12] - 0x0a) & 0xff;
 			key[2] = a[13];
 			key[3] = a[14];
@@ -167,13 +167,12 @@ namespace LEAFUNPACK {
 				name[i] = buf[i];
 				i ++;
 			}
-			name[i++] = (byte)Convert.ToInt32('.');
+			name[i++] = (byte)'.';
 			name[i++] = buf[8];
 			name[i++] = buf[9];
 			name[i++] = buf[10];
-			name[i] = (byte)Convert.ToInt32('\0');
-			string temp = Encoding.GetEncoding("Shift_JIS").GetString(name);
-			return temp.TrimEnd('\0');
+			name[i] = 0;
+			return Encoding.GetEncoding("Shift_JIS").GetString(name).TrimEnd('\0');
 		}
 	}
 }
