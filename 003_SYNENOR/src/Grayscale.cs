@@ -42,7 +42,7 @@ namespace SYNENOR
                     gray = (int)(0.298912 * col.R + 0.586611 * col.G + 0.114478 * col.B);
 
 
-                    gray = (int)(gray & 0xC0);
+                    gray = gray & 0xC0;
 
                     ret.SetPixel(x, y, Color.FromArgb(gray,gray,gray));
 
@@ -304,7 +304,7 @@ namespace SYNENOR
                         // Kernel width 3 gives erroff 1, so kernel column 1 lines up with the
                         // current pixel. Row 0 spreads 7/16 to the right; row 1 spreads 3/16, 5/16
                         // and 1/16 to the next row.
-                        erroff = (int)(((double)(DithKernel.GetLength(1)) / (double)2.0));
+                        erroff = DithKernel.GetLength(1) / 2;
 
                         for (int j_tmp = 0; j_tmp < DithKernel.GetLength(0); j_tmp++)
                         {

@@ -45,8 +45,8 @@ namespace SYNENOR
         /// </returns>
         static double sinc(double x)
         {
-            if ((double)0 == x) return (double)1.0;
-            x *= (double)System.Math.PI;
+            if (0 == x) return 1.0;
+            x *= System.Math.PI;
             return System.Math.Sin(x) / x;
         }
 
@@ -90,7 +90,7 @@ namespace SYNENOR
             for (int dst = 0; dst < size; dst++)
             {
 
-                center = isX ? (double)dst / xscale : (double)dst / yscale;
+                center = isX ? dst / xscale : dst / yscale;
                 left = (int)(System.Math.Floor(center - width));
                 right = (int)(System.Math.Ceiling(center + width));
 
@@ -99,7 +99,7 @@ namespace SYNENOR
                 {
 
                     // 内挿計算
-                    crnt_weight = apply((center - (double)src) / fscale) / fscale;
+                    crnt_weight = apply((center - src) / fscale) / fscale;
 
 
                     if (isX)
@@ -130,7 +130,7 @@ namespace SYNENOR
         {
 
 
-            center = isX ? (double)dst_x / xscale : (double)dst_y / yscale;
+            center = isX ? dst_x / xscale : dst_y / yscale;
             left = (int)System.Math.Floor(center - width);
             right = (int)System.Math.Ceiling(center + width);
 
@@ -218,9 +218,9 @@ namespace SYNENOR
             // Scale maps the first and last pixels onto each other. For 10 to 19 pixels,
             // (19-1)/(10-1) = 2. A source or target of size 1 falls back to a plain ratio so the
             // scale is neither a division by zero nor zero.
-            xscale = (double)(srcWidth != 1 && dstWidth != 1 ? (dstWidth - 1) / (srcWidth - 1.0) : dstWidth / (double)srcWidth);
+            xscale = srcWidth != 1 && dstWidth != 1 ? (dstWidth - 1) / (srcWidth - 1.0) : dstWidth / (double)srcWidth;
 
-            yscale = (double)(srcHeight != 1 && dstHeight != 1 ? (dstHeight - 1) / (srcHeight - 1.0) : dstHeight / (double)srcHeight);
+            yscale = srcHeight != 1 && dstHeight != 1 ? (dstHeight - 1) / (srcHeight - 1.0) : dstHeight / (double)srcHeight;
 
 
             fwidth = 3;

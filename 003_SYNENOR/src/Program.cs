@@ -371,13 +371,13 @@ namespace SYNENOR
                 k = (LFG[scn_p] & 0xF0) >> 4;
                 bits = (LFG[scn_p] & 0x0F);
                 scn_p++;
-                LFGpalette[pal, rgb] = (int)(k << 4 | k);
+                LFGpalette[pal, rgb] = k << 4 | k;
                 rgb = (rgb + 1) % 3;
                 if (rgb == 0)
                 {
                     pal++;
                 }
-                LFGpalette[pal, rgb] = (int)(bits << 4 | bits);
+                LFGpalette[pal, rgb] = bits << 4 | bits;
                 rgb = (rgb + 1) % 3;
                 if (rgb == 0)
                 {
@@ -658,7 +658,7 @@ namespace SYNENOR
             int dp = 0;
             for (ulong i = 0; i < DataSize; i++)
             {
-                LFGbody[i] = (byte)0x00;
+                LFGbody[i] = 0;
             }
             scn_q = 4078;
             len = 0;
@@ -676,7 +676,7 @@ namespace SYNENOR
                 if ((dat2 & 0x80) != 0)
                 {
                     buf[scn_q] = (byte)~(LFG[scn_p++]);
-                    LFGbody[dp++] = (byte)buf[scn_q];
+                    LFGbody[dp++] = buf[scn_q];
                     scn_q++;
                     scn_q &= 0xFFF;
                     DataSize--;
